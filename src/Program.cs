@@ -68,7 +68,7 @@ namespace Atualizar_Registro_Windows
                         orn = key.OpenSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao, true);
                         // Every value is written as a string whatever its kind in the source key,
                         // so numeric values arrive as their text form.
-                        orn.SetValue(item, ornl.GetValue(item), RegistryValueKind.String);
+                        orn.SetValue(item, value.ToString(), RegistryValueKind.String);
                         index++;
                     }
 
@@ -113,7 +113,7 @@ namespace Atualizar_Registro_Windows
 
             // Prepare the process to run
             //O regsvr32 é o aplicativo que registra as dll no windows e o caminhoDll é definido na linha anterior
-            string prm = " \"" + caminhoDll;
+            string prm = " \"" + caminhoDll + "\"";
             ProcessStartInfo start = new ProcessStartInfo();
             // Enter in the command line arguments, everything you would enter after the executable name itself
             start.Arguments = prm; ;
@@ -140,7 +140,7 @@ namespace Atualizar_Registro_Windows
 
             // Prepare the process to run
             //O regsvr32 é o aplicativo que registra as dll no windows e o caminhoDll é definido na linha anterior
-            string prm = "/u \"" + caminhoDll;
+            string prm = "/u \"" + caminhoDll + "\"";
             ProcessStartInfo start = new ProcessStartInfo();
             // Enter in the command line arguments, everything you would enter after the executable name itself
             start.Arguments = prm; ;
@@ -165,11 +165,9 @@ namespace Atualizar_Registro_Windows
             string commonFile = Path.Combine(pf, @"Common Files\Beltaro Sistemas\Shared\");
 
             // Prepare the process to run
-            String regasmPath = System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory() + "RegAsm.exe";
+            String regasmPath = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "RegAsm.exe");
 
-            // Process.Start returns without waiting, so the unregister may still be running when
-            // the register call starts.
-            Process.Start(regasmPath, "/u \"" + Path.Combine(commonFile, "Beltaro.NFCe.FoxPro.dll") + "\"");
+            Process.Start(regasmPath, "/u \"" + Path.Combine(commonFile, "Beltaro.NFCe.FoxPro.dll") + "\"").WaitForExit();
         }
 
         public static void RegistrarNFCFoxPro()
@@ -179,7 +177,7 @@ namespace Atualizar_Registro_Windows
             string commonFile = Path.Combine(pf, @"Common Files\Beltaro Sistemas\Shared\");
 
             // Prepare the process to run
-            String regasmPath = System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory() + "RegAsm.exe";
+            String regasmPath = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "RegAsm.exe");
 
             // /codebase records the dll's full path in the registry, so the file must stay in the
             // shared folder after registration.
