@@ -207,8 +207,7 @@ namespace Atualizar_Registro_Windows
             //Directorio onde estão os arquivos da dll de pagamento que estão dentro da pasta do ONcheck enviado pelo
             //servidor
             string dllPagamentoPath = Path.Combine(atualizadorfolder, "DllPagamento\\");
-            string newNFCeDllFolder = Path.Combine(pf, @"Common Files\Beltaro Sistemas\Shared\");
-            // Trim is applied only here; pathPackinfoBin below uses DefaultDirectory untrimmed.
+            string newNFCeDllFolder = Path.Combine(pf, "Common Files", "Beltaro Sistemas", "Shared");
             string nFCeModulesPath = Path.Combine(DefaultDirectory.Trim(), @"ServicePack\Modules");
 
             //Diretorio onde estão os arquivos da dll de pagamento que o atualizador deve essar recem passada pelo rapido
@@ -224,7 +223,7 @@ namespace Atualizar_Registro_Windows
             string newDllPath2 = Path.Combine(nFCeModulesPath, dllPagamentoFile);
             string TlbCommonFilePath2 = Path.Combine(nFCeModulesPath, tlbPagamentoFile);
 
-            string pathPackinfoBin = Path.Combine(DefaultDirectory, "ServicePack\\PackInfo.bin");
+            string pathPackinfoBin = Path.Combine(DefaultDirectory.Trim(), "ServicePack\\PackInfo.bin");
 
             FileVersionInfo VersionClient = null;
             FileVersionInfo VersionDiretorio = null;
@@ -235,7 +234,7 @@ namespace Atualizar_Registro_Windows
             StreamReader sr = new StreamReader(pathPackinfoBin);
             pathPackinfoBin = sr.ReadToEnd();
 
-            string backupNFCE = newNFCeDllFolder + "\\Backup";
+            string backupNFCE = Path.Combine(newNFCeDllFolder, "Backup");
             if (!Directory.Exists(backupNFCE))
                 Directory.CreateDirectory(backupNFCE);
 

@@ -22,13 +22,15 @@ namespace Atualizar_Registro_Windows.Tests
         public string DiretorioPadrao => Path.Combine(Raiz, "pos");
         public string ProgramFiles => Path.Combine(Raiz, "pf");
         public string DllPagamento => Path.Combine(Raiz, "app", "DllPagamento");
+        public string Shared => Path.Combine(ProgramFiles, "Common Files", "Beltaro Sistemas", "Shared");
+        public string Modules => Path.Combine(DiretorioPadrao, "ServicePack", "Modules");
 
         public Execucao()
         {
             Directory.CreateDirectory(Maquina);
-            Directory.CreateDirectory(Path.Combine(DiretorioPadrao, "ServicePack", "Modules"));
+            Directory.CreateDirectory(Modules);
             File.WriteAllText(Path.Combine(DiretorioPadrao, "ServicePack", "PackInfo.bin"), "7.6.1.0");
-            Directory.CreateDirectory(Path.Combine(ProgramFiles, "Common Files", "Beltaro Sistemas", "Shared"));
+            Directory.CreateDirectory(Shared);
             Directory.CreateDirectory(Path.Combine(DllPagamento, "NotaFiscalDll 7.6"));
             File.Copy(Path.Combine(RaizProjeto, "src", "bin", "Debug", "net48", "Atualizar_Registro_Windows.exe"), Path.Combine(Raiz, "app", "Atualizar_Registro_Windows.exe"));
             File.WriteAllText(Path.Combine(DllPagamento, "linxmobcomponents.dll"), "dll de pagamento");
