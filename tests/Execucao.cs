@@ -11,7 +11,7 @@ namespace Atualizar_Registro_Windows.Tests
 {
     // Lays out one run of the tool in a fresh temporary folder and starts it with mono, as a
     // user would: HKCU under Home, HKLM under Maquina, the POS under DiretorioPadrao,
-    // ProgramFiles as the working folder and the exe in App with DllPagamento beside it.
+    // ProgramFiles as the working folder and a copy of the exe with DllPagamento beside it.
     public class Execucao
     {
         static readonly string RaizProjeto = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
