@@ -62,13 +62,14 @@ namespace Atualizar_Registro_Windows
                         var value = ornl.GetValue(item);
                         // The match ignores case, and when several names contain it the last one
                         // wins. DefaultDirectory stays null when no name matches, and the later
-                        // copy step throws on it.
+                        // copy step is skipped.
                         if (item.ToUpper().Contains("DEFAULT DIRECTORY"))
                             DefaultDirectory = value.ToString();
                         orn = key.OpenSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao, true);
                         // Every value is written as a string whatever its kind in the source key,
                         // so numeric values arrive as their text form.
                         orn.SetValue(item, value.ToString(), RegistryValueKind.String);
+                        orn.Close();
                         index++;
                     }
 
@@ -85,8 +86,14 @@ namespace Atualizar_Registro_Windows
             // The copy runs before any registration so regsvr32 and RegAsm act on the files just
             // placed in the shared folder.
             Console.WriteLine("Copiando as dlls.....");
-            CopiaDllParaCommonFile();
-            Console.WriteLine("Dlls copiadas.....");
+            // Sem o diretório padrão não há ServicePack para ler nem para onde copiar.
+            if (!string.IsNullOrEmpty(DefaultDirectory))
+            {
+                CopiaDllParaCommonFile();
+                Console.WriteLine("Dlls copiadas.....");
+            }
+            else
+                Console.WriteLine("Ops! Diretório padrão do POS não encontrado, dlls não copiadas.....");
 
             Console.WriteLine("Inicio do registro da dll de pagamento.....");
             // Unregister first so the old registration entries are dropped before the replacement
@@ -229,10 +236,10 @@ namespace Atualizar_Registro_Windows
             FileVersionInfo VersionDiretorio = null;
             FileVersionInfo VersionDiretorio2;
 
-            // The reader is never closed, so PackInfo.bin stays open until the process ends. A
-            // missing file throws and stops every copy and registration after it.
+            // A missing file throws and stops every copy and registration after it.
             StreamReader sr = new StreamReader(pathPackinfoBin);
             pathPackinfoBin = sr.ReadToEnd();
+            sr.Close();
 
             string backupNFCE = Path.Combine(newNFCeDllFolder, "Backup");
             if (!Directory.Exists(backupNFCE))

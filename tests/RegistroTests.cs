@@ -40,9 +40,13 @@ namespace Atualizar_Registro_Windows.Tests
         [Fact]
         public void SemNenhumaChaveAvisaQueOPosNaoFoiInstalado()
         {
-            var (saida, _) = new Execucao().Rodar();
+            var execucao = new Execucao();
+
+            var (saida, _) = execucao.Rodar();
 
             Assert.Contains("Ops! Você não instalou o POS.....", saida);
+            Assert.Contains("Pressione uma tecla para sair.....", saida);
+            Assert.Equal(4, execucao.Registros(4).Length);
         }
 
         [Fact]
