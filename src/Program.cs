@@ -123,9 +123,9 @@ namespace Atualizar_Registro_Windows
             string prm = " \"" + caminhoDll + "\"";
             ProcessStartInfo start = new ProcessStartInfo();
             // Enter in the command line arguments, everything you would enter after the executable name itself
-            start.Arguments = prm; ;
+            start.Arguments = prm;
             // Enter the executable to run, including the complete path
-            start.FileName = "regsvr32.exe"; ;
+            start.FileName = "regsvr32.exe";
             start.UseShellExecute = false;
             // Do you want to show a console window?
             start.CreateNoWindow = true;
@@ -150,9 +150,9 @@ namespace Atualizar_Registro_Windows
             string prm = "/u \"" + caminhoDll + "\"";
             ProcessStartInfo start = new ProcessStartInfo();
             // Enter in the command line arguments, everything you would enter after the executable name itself
-            start.Arguments = prm; ;
+            start.Arguments = prm;
             // Enter the executable to run, including the complete path
-            start.FileName = "regsvr32.exe"; ;
+            start.FileName = "regsvr32.exe";
             start.UseShellExecute = false;
             // Do you want to show a console window?
             start.CreateNoWindow = true;
@@ -196,7 +196,7 @@ namespace Atualizar_Registro_Windows
         {
             // BaseDirectory ends with a separator, so GetDirectoryName returns the tool's own
             // folder, not its parent.
-            string atualizadorfolder = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory.ToString());
+            string atualizadorfolder = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory);
             string dllPagamentoFile     = "linxmobcomponents.dll";
             string tlbPagamentoFile     = "linxmobcomponents.tlb";
             string dllNFCeFoxFile       = "Beltaro.NFCe.FoxPro.dll";
@@ -333,13 +333,13 @@ namespace Atualizar_Registro_Windows
                 }
 
                 //Faz a verificação da versão da dll na maquina do Cliente com a versão da dll na LCLModelo 
-                if (VersionUpdate(VersionClient.ProductVersion.ToString(), VersionDiretorio.ProductVersion.ToString()))
+                if (VersionUpdate(VersionClient.ProductVersion, VersionDiretorio.ProductVersion))
                 {
                     File.Copy(diretoriodll, clientdll, true);
                     File.Copy(diretoriotlb, clienttlb, true);
                 }
 
-                if (VersionUpdate(VersionDiretorio2.ProductVersion.ToString(), VersionDiretorio.ProductVersion.ToString()))
+                if (VersionUpdate(VersionDiretorio2.ProductVersion, VersionDiretorio.ProductVersion))
                 {
                     File.Copy(diretoriodll, moduleDll, true);
                     File.Copy(diretoriotlb, moduleTlb, true);
@@ -438,7 +438,7 @@ namespace Atualizar_Registro_Windows
         {
             string[] versaoDividida = null;
             versaoDividida = versaoPos.Split('.');
-            string vvPos = versaoDividida[0].ToString() + versaoDividida[1].ToString();
+            string vvPos = versaoDividida[0] + versaoDividida[1];
             return vvPos;
         }
     }
