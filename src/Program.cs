@@ -208,9 +208,6 @@ namespace Atualizar_Registro_Windows
             //Buscando o diretorio onde ficam os Common Files
             string pf = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
 
-            string pfx86 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
-            string DefaultDirectory = Program.DefaultDirectory;
-
             //Directorio onde estão os arquivos da dll de pagamento que estão dentro da pasta do ONcheck enviado pelo
             //servidor
             string dllPagamentoPath = Path.Combine(atualizadorfolder, "DllPagamento\\");
@@ -438,8 +435,7 @@ namespace Atualizar_Registro_Windows
         {
             string[] versaoDividida = null;
             versaoDividida = versaoPos.Split('.');
-            string vvPos = versaoDividida[0] + versaoDividida[1];
-            return vvPos;
+            return versaoDividida[0] + versaoDividida[1];
         }
     }
  }
