@@ -42,34 +42,34 @@ namespace Atualizar_Registro_Windows
 
             // Disposing here closes the source key; the machine-hive keys opened inside stay open
             // until the process ends.
-            using (RegistryKey ornl = oSubKeyConfiguracoesAuxiliares)
+            using (RegistryKey chaveOrigem = oSubKeyConfiguracoesAuxiliares)
             {
-                if (ornl != null)
+                if (chaveOrigem != null)
                 {
                     RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
                     // CreateSubKey opens the machine key, making it first if absent; this needs
                     // write rights on HKEY_LOCAL_MACHINE.
-                    RegistryKey sre = key.CreateSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao);
-                    RegistryKey orn;
+                    RegistryKey chaveDestino = key.CreateSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao);
+                    RegistryKey chaveGravacao;
 
                     // Obtém os nomes dos valores existentes no registro.
-                    string[] CadastrosLocaisNomes = ornl.GetValueNames();
+                    string[] CadastrosLocaisNomes = chaveOrigem.GetValueNames();
 
                     int index = 1;
                     foreach (var item in CadastrosLocaisNomes)
                     {
                         Console.WriteLine(string.Format("Processando.... {0} de {1}", index, CadastrosLocaisNomes.Length));
-                        var value = ornl.GetValue(item);
+                        var value = chaveOrigem.GetValue(item);
                         // The match ignores case, and when several names contain it the last one
                         // wins. DefaultDirectory stays null when no name matches, and the later
                         // copy step is skipped.
                         if (item.ToUpper().Contains("DEFAULT DIRECTORY"))
                             DefaultDirectory = value.ToString();
-                        orn = key.OpenSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao, true);
+                        chaveGravacao = key.OpenSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao, true);
                         // Every value is written as a string whatever its kind in the source key,
                         // so numeric values arrive as their text form.
-                        orn.SetValue(item, value.ToString(), RegistryValueKind.String);
-                        orn.Close();
+                        chaveGravacao.SetValue(item, value.ToString(), RegistryValueKind.String);
+                        chaveGravacao.Close();
                         index++;
                     }
 
