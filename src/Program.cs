@@ -201,9 +201,9 @@ namespace Atualizar_Registro_Windows
             string tlbPagamentoFile     = "linxmobcomponents.tlb";
             string dllNFCeFoxFile       = "Beltaro.NFCe.FoxPro.dll";
             string tlbNFCeFoxFile       = "Beltaro.NFCe.FoxPro.tlb";
-            string dllServidorNFCeV  = "NotaFiscalDll 7.5";
-            string dllServidorNFCeVZero = "NotaFiscalDll 7.6";
-            string dllServidorNFCeV7 = "NotaFiscalDll 7.7";
+            string dllServidorNFCeV75  = "NotaFiscalDll 7.5";
+            string dllServidorNFCeV76 = "NotaFiscalDll 7.6";
+            string dllServidorNFCeV77 = "NotaFiscalDll 7.7";
 
             //Buscando o diretorio onde ficam os Common Files
             string pf = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
@@ -224,7 +224,7 @@ namespace Atualizar_Registro_Windows
             string TlbCommonFilePath = Path.Combine(newNFCeDllFolder, tlbPagamentoFile );
 
             //Foi necessario acrescentar mais um caminho pois a linxonlinecheck estava atualizando por outro caminho.
-            string newDllPath2 = Path.Combine(nFCeModulesPath, dllPagamentoFile);
+            string dllCommonFilePath2 = Path.Combine(nFCeModulesPath, dllPagamentoFile);
             string TlbCommonFilePath2 = Path.Combine(nFCeModulesPath, tlbPagamentoFile);
 
             string pathPackinfoBin = Path.Combine(DefaultDirectory.Trim(), "ServicePack\\PackInfo.bin");
@@ -262,8 +262,8 @@ namespace Atualizar_Registro_Windows
             switch (versaoBeltaroPos(pathPackinfoBin))
             {
                 case "75":
-                    diretoriodll = Path.Combine(dllPagamentoPath, dllServidorNFCeV,dllNFCeFoxFile); 
-                    diretoriotlb = Path.Combine(dllPagamentoPath, dllServidorNFCeV, tlbNFCeFoxFile);
+                    diretoriodll = Path.Combine(dllPagamentoPath, dllServidorNFCeV75,dllNFCeFoxFile); 
+                    diretoriotlb = Path.Combine(dllPagamentoPath, dllServidorNFCeV75, tlbNFCeFoxFile);
                     //Versão do servidor a ser instalado 
                     VersionDiretorio = FileVersionInfo.GetVersionInfo(diretoriodll);
                     try
@@ -281,8 +281,8 @@ namespace Atualizar_Registro_Windows
                     }
                     break;
                 case "76":
-                    diretoriodll = Path.Combine(dllPagamentoPath, dllServidorNFCeVZero, dllNFCeFoxFile);
-                    diretoriotlb = Path.Combine(dllPagamentoPath, dllServidorNFCeVZero, tlbNFCeFoxFile);
+                    diretoriodll = Path.Combine(dllPagamentoPath, dllServidorNFCeV76, dllNFCeFoxFile);
+                    diretoriotlb = Path.Combine(dllPagamentoPath, dllServidorNFCeV76, tlbNFCeFoxFile);
                     //Versão do servidor a ser instalado 
                     VersionDiretorio = FileVersionInfo.GetVersionInfo(diretoriodll);
                     try
@@ -297,8 +297,8 @@ namespace Atualizar_Registro_Windows
                     }
                     break;
                 case "77":
-                    diretoriodll = Path.Combine(dllPagamentoPath, dllServidorNFCeV7, dllNFCeFoxFile);
-                    diretoriotlb = Path.Combine(dllPagamentoPath, dllServidorNFCeV7, tlbNFCeFoxFile);
+                    diretoriodll = Path.Combine(dllPagamentoPath, dllServidorNFCeV77, dllNFCeFoxFile);
+                    diretoriotlb = Path.Combine(dllPagamentoPath, dllServidorNFCeV77, tlbNFCeFoxFile);
                     //Versão do servidor a ser instalado 
                     VersionDiretorio = FileVersionInfo.GetVersionInfo(diretoriodll);
                     try
@@ -349,7 +349,7 @@ namespace Atualizar_Registro_Windows
             File.Copy(newDllPath, dllCommonFilePath, true);
             File.Copy(newTlbPath, TlbCommonFilePath, true);
 
-            File.Copy(newDllPath, newDllPath2, true);
+            File.Copy(newDllPath, dllCommonFilePath2, true);
             File.Copy(newTlbPath, TlbCommonFilePath2, true);
 
         }
