@@ -40,8 +40,8 @@ namespace Atualizar_Registro_Windows
                 oSubKeyConfiguracoesAuxiliares = hk.OpenSubKey(ConfiguracoesAuxiliaresPathPOSConfiguracao);
             }
 
-            // Disposing here closes the source key; the machine-hive keys opened inside stay open
-            // until the process ends.
+            // Disposing here closes the source key; key and chaveDestino stay open until the process
+            // ends, and chaveGravacao is closed after each value.
             using (RegistryKey chaveOrigem = oSubKeyConfiguracoesAuxiliares)
             {
                 if (chaveOrigem != null)
